@@ -1,0 +1,43 @@
+using System;
+
+namespace updaterTalnerenNTLM
+{
+    /// <summary>
+    /// Summary description for AsyncResult.
+    /// </summary>
+    public class AsyncResult : IAsyncResult
+    {
+        /// <summary>
+        /// Holds the caller's state object, returned unchanged through AsyncState.
+        /// </summary>
+        private object _result;
+
+
+        public object Session;
+
+        public AsyncResult( object result )
+        {
+            _result = result;
+        }
+        public bool IsCompleted
+        {
+            // Reads completion from the owning download session, so Session must be set before
+            // IsCompleted is queried or the cast yields null and this throws.
+            get { return (Session as AsyncFileDownloadSession).IsCompleted; }
+        }
+        public System.Threading.WaitHandle AsyncWaitHandle
+        {
+            // No wait handle exists; callers must rely on the callback or poll IsCompleted.
+            get { throw new NotSupportedException(); }
+        }
+        public Object AsyncState
+        {
+            get { return _result; }
+        }
+        public bool CompletedSynchronously
+        {
+            get { return false; }
+        }
+    }
+
+}
