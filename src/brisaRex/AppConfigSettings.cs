@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Specialized;
 using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace brisaRex
 {
@@ -119,17 +124,15 @@ namespace brisaRex
         [DefaultSettingValue("")]
         public string ProxyUrl
          {
-            // The backing keys are lowercase "proxyUrl" and "proxyPort" while the property names
-            // are capitalised. The key must match the stored name.
-            get { return (string)this["proxyUrl"]; }
-            set { this["proxyUrl"] = value; }
+            get { return (string)this["ProxyUrl"]; }
+            set { this["ProxyUrl"] = value; }
         }
 
         [UserScopedSetting()]
         public string ProxyPort
         {
-            get { return (string)this["proxyPort"]; }
-            set { this["proxyPort"] = value; }
+            get { return (string)this["ProxyPort"]; }
+            set { this["ProxyPort"] = value; }
         }
 
         [UserScopedSetting()]
@@ -190,4 +193,67 @@ namespace brisaRex
             set { this["IsUpdaterTestingMode"] = value; }
         }
     }
-} 
+
+    /// <summary>
+    /// Keeps the user-scoped Settings in %LocalAppData%\TORBETRA\&lt;ApplicationName&gt;\user.config, the
+    /// file that uninstall deletes. Values not stored there come from DefaultSettingValue.
+    /// </summary>
+    public class ProxySettingsProvider : SettingsProvider
+    {
+        public override string ApplicationName
+        {
+            get { return brisaRex.Properties.Resources.ApplicationName; }
+            set { }
+        }
+
+        public static string FileName
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "TORBETRA", brisaRex.Properties.Resources.ApplicationName, "user.config");
+            }
+        }
+
+        public override void Initialize(string name, NameValueCollection config)
+        {
+            base.Initialize(name ?? GetType().Name, config);
+        }
+
+        private static XElement Load()
+        {
+            return File.Exists(FileName) ? XElement.Load(FileName) : new XElement("settings");
+        }
+
+        public override SettingsPropertyValueCollection GetPropertyValues(SettingsContext context, SettingsPropertyCollection collection)
+        {
+            XElement saved = Load();
+            var values = new SettingsPropertyValueCollection();
+            foreach (SettingsProperty property in collection)
+            {
+                var value = new SettingsPropertyValue(property);
+                XElement setting = saved.Elements("setting").FirstOrDefault(e => (string)e.Attribute("name") == property.Name);
+                if (setting != null)
+                    value.SerializedValue = setting.Value;
+                values.Add(value);
+            }
+            return values;
+        }
+
+        public override void SetPropertyValues(SettingsContext context, SettingsPropertyValueCollection collection)
+        {
+            // Only changed values are written; the others keep what the file holds.
+            XElement saved = Load();
+            foreach (SettingsPropertyValue value in collection)
+            {
+                if (!value.IsDirty)
+                    continue;
+                saved.Elements("setting").Where(e => (string)e.Attribute("name") == value.Name).Remove();
+                if (value.SerializedValue != null)
+                    saved.Add(new XElement("setting", new XAttribute("name", value.Name), value.SerializedValue));
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(FileName));
+            saved.Save(FileName);
+        }
+    }
+}

@@ -113,7 +113,7 @@ namespace brisaRex
 
 					if (availDummyBlock.IsAvailable == 0)
 					{
-						AvailableForm form = new AvailableForm();
+						AvailableForm form = new AvailableForm(availDummyBlock.AvailableText);
 						form.ShowDialog();
 
 						// Any value other than 1 from the form ends the program without launching
@@ -163,11 +163,11 @@ namespace brisaRex
 					// in this order. A failure in any step is logged and ends the program.
 					if (!String.IsNullOrEmpty(CLIParser.WaitPidForExit))
 						WaitUntillProcessIdEnds();
-					// запускается с ключем /waitseldon до запуска updater.exe с коммандной строкой /uninstall
+					// запускается с ключем /waittalneren до запуска updater.exe с коммандной строкой /uninstall
 					// ждем пока завершится процесс talneren
 					if (CLIParser.WaitTalnerenForExit)
 						WaitForTalnerenProcessShutdown();
-					// запускается с ключем /killseldon в 2 случаях:
+					// запускается с ключем /killtalneren в 2 случаях:
 					// 1) Синхронное обновление - до старта синхронизации
 					// 2) когда синхронизация перешла в режим ошибки с обратным отсчетом
 					//    секнуды тикают а мы в обработчике ошибок синка синхронно вызываем форму обновлений

@@ -100,8 +100,8 @@ namespace updaterTalnerenNTLM
                 _proxy = value;
 
                 // Only a WebProxy exposes the address needed to open the socket; any other
-                // IWebProxy means a direct connection.
-                if (_proxy as WebProxy == null)
+                // IWebProxy, or a WebProxy without an address, means a direct connection.
+                if (_proxy as WebProxy == null || (_proxy as WebProxy).Address == null)
                 {
                     _proxy = null;
                     return;
@@ -186,7 +186,7 @@ namespace updaterTalnerenNTLM
                 if(Session[hostSession] != null && !session.Success)
                 {
                     targetUri = new Uri(uri.AbsoluteUri.Replace(
-                        uri.Host, string.Concat(uri.Host, "/", Session[hostSession])));
+                        uri.Authority, string.Concat(uri.Authority, "/", Session[hostSession])));
                 }
                 else
                 {

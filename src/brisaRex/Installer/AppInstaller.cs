@@ -180,8 +180,8 @@ namespace brisaRex.Installer
         /// </summary>
         public static bool IsPathWritable(String destDir)
         {
-            String sourceExeFile = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName);
-            String destExeFile = String.Format ("{0}\\{1}", destDir, sourceExeFile);
+            String sourceExeFile = ProgramInfo.ProcessFileName();
+            String destExeFile = String.Format ("{0}\\{1}", destDir, Path.GetFileName(sourceExeFile));
             try
             {
                 if (File.Exists(destExeFile) == true)
@@ -191,8 +191,6 @@ namespace brisaRex.Installer
                 }
                 else
                 {
-                    // sourceExeFile is a bare file name, so the copy is resolved against the
-                    // current working directory.
                     File.Copy(sourceExeFile, destExeFile);
                     FileStream fs = File.Open(destExeFile, FileMode.Open, FileAccess.ReadWrite);
                     fs.Close();

@@ -54,7 +54,8 @@ namespace brisaRex.Updater
 
 			Utilities.NetworkTester.ResetGlobalProxyToSavedSettings();
 
-			using(ProgressForm updaterProgressForm = new ProgressForm())
+			string server = Utilities.CLIParser.localupdate_mode ? UpdaterConfiguration.settings.LocalUpdatePath : UpdaterConfiguration.settings.ServerUpdaterUrl;
+			using(DlgUpdate updaterProgressForm = new DlgUpdate(server))
 			{
 				if(updaterProgressForm.ShowDialog() == DialogResult.OK)
 				{
@@ -136,7 +137,7 @@ namespace brisaRex.Updater
 
 			if(Utilities.CLIParser.SelfUpdateEnabled && originalName.ToUpper().EndsWith("_NEW.EXE"))
 			{
-				string currentExecutable = System.Diagnostics.Process.GetCurrentProcess().ProcessName.ToUpper();
+				string currentExecutable = Path.GetFileNameWithoutExtension(originalName).ToUpper();
 				Utilities.ProcessKiller.KillAllProcessesByName(currentExecutable.Remove(currentExecutable.LastIndexOf(".EXE_NEW")));
 				string originalExecutable = originalName.Remove(originalName.ToUpper().LastIndexOf("_NEW.EXE"));
 
@@ -173,7 +174,7 @@ namespace brisaRex.Updater
 			LogInfo("Running in regular mode.");
 
 			Utilities.ProcessKiller.KillAllProcessesByName(System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".EXE_NEW");
-			string tempFile = Utilities.ProgramInfo.ProcessFileName().ToUpper() + "_NEW.EXE";
+			string tempFile = Utilities.ProgramInfo.ProcessFileName() + "_new.exe";
 
 			if(File.Exists(tempFile))
 			{
