@@ -140,13 +140,56 @@ namespace brisaRex.Tests
                 Assert.False(RunWizard());
                 Assert.Equal("1.0.0.3", File.ReadAllText(AppFile("talneren16.version.txt")));
 
-                // A missing version file
+                // A missing version file, with nothing else to update
+                Publish("1.0.0.3", "1.0.0.3");
                 File.Delete(Path.Combine(root, "updater16/_current/updater16.version.txt"));
                 Assert.False(RunWizard());
             }
             finally
             {
                 Stands.Stop(server);
+            }
+        }
+
+        [Fact]
+        public void ConnectionError_BackLeadsToProxySettings_ThatTheNextUpdateUses()
+        {
+            Publish("1.0.0.1", "1.0.0.1");
+            UpdaterConfiguration.settings.UseProxy = false;
+            string file = ProxySettingsProvider.FileName;
+            string backup = File.Exists(file) ? File.ReadAllText(file) : null;
+            var server = Stands.Serve(Path.GetDirectoryName(root), port);
+            try
+            {
+                using (var dlg = new DlgUpdate())
+                {
+                    Stands.Drive<DlgUpdate>(() => dlg.ShowConnectionError(null), form =>
+                    {
+                        if (((TabControl)Stands.Get(form, "spUpdatePages")).SelectedTab.Name == "tabPageError")
+                        {
+                            Stands.Click(form, "PageError_BackButton_Click");
+                            return false;
+                        }
+                        object page = Stands.Get(form, "PageConnectionControl");
+                        ((CheckBox)Stands.Get(page, "chkUseProxy")).Checked = true;
+                        ((TextBox)Stands.Get(page, "txtProxyUrl")).Text = "127.0.0.1";
+                        ((TextBox)Stands.Get(page, "txtProxyPort")).Text = port.ToString();
+                        Stands.Click(page, "pbtnConnectionNext_Click");
+                        return true;
+                    });
+                    Assert.Equal(DialogResult.OK, dlg.DialogResult);
+                }
+                Assert.Equal(port.ToString(), new Settings().ProxyPort);
+                Assert.True(RunWizard());
+                Assert.Equal("1.0.0.1", File.ReadAllText(AppFile("talneren16.version.txt")));
+            }
+            finally
+            {
+                Stands.Stop(server);
+                if (backup == null)
+                    File.Delete(file);
+                else
+                    File.WriteAllText(file, backup);
             }
         }
 

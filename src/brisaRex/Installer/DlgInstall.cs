@@ -20,7 +20,7 @@ namespace brisaRex.Installer
 	{
 		private bool bUninstall;
 		private bool bStarted;
-		private bool bFolderCreated;
+		private readonly List<string> createdFolders = new List<string>();
 		private string installFolder;
 
 		private IContainer components;
@@ -149,7 +149,9 @@ namespace brisaRex.Installer
 			var found = PageComplete.Controls.Find("lblMessageSecond", true);
 			if (found.Length == 0)
 				return;
-			var at = tabPageComplete.PointToClient(found[0].PointToScreen(Point.Empty));
+			var at = Point.Empty;
+			for (Control c = found[0]; c != null && c != tabPageComplete; c = c.Parent)
+				at.Offset(c.Location);
 			cbStartApp.Location = new Point(at.X, at.Y + found[0].Height + 12);
 		}
 
@@ -169,10 +171,14 @@ namespace brisaRex.Installer
 				if (tbFolder.Text.Trim().Length == 0)
 					throw new Exception("Не указана папка установки.");
 				folder = TrimFolder(Path.GetFullPath(tbFolder.Text.Trim()));
-				if (!Directory.Exists(folder))
+				// The folders made here, innermost first, are recorded for uninstall.
+				var missing = new List<string>();
+				for (var dir = folder; !string.IsNullOrEmpty(dir) && !Directory.Exists(dir); dir = Path.GetDirectoryName(dir))
+					missing.Add(dir);
+				if (missing.Count > 0)
 				{
 					Directory.CreateDirectory(folder);
-					bFolderCreated = true;
+					createdFolders.AddRange(missing);
 				}
 			}
 			catch (Exception ex)
@@ -270,9 +276,9 @@ namespace brisaRex.Installer
 
 			RegistryEditor.RegisterBrisaRex(installFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 			UninstallList.Filename = string.Format("{0}\\{1}", RegistryEditor.BrisaRexInstallLocation(), Properties.Resources.Builtin_UninstallFilename);
-			// A folder the installer made goes too on uninstall, once it is empty.
-			if (bFolderCreated)
-				UninstallList.Instance.AddItem(installFolder);
+			// Folders the installer made go too on uninstall, once they are empty.
+			foreach (var dir in createdFolders)
+				UninstallList.Instance.AddItem(dir);
 			foreach (var path in written)
 				UninstallList.Instance.AddItem(path);
 

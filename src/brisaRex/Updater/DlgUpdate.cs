@@ -199,7 +199,6 @@ namespace brisaRex.Updater
 						AppUpdater.LogInfo("Installation Canceled...");
 					}
 
-					e.Result = true;
 					downloadSize = 0;
 				}
 
