@@ -428,7 +428,7 @@ namespace brisaRex
 				processInfo.UseShellExecute = true;
 				// The working directory is the installed application path, not the current
 				// directory.
-				processInfo.WorkingDirectory = UpdaterConfiguration.AppPath + "\\";
+				processInfo.WorkingDirectory = UpdaterConfiguration.AppPath;
 
 				Process.Start(processInfo);
 			}

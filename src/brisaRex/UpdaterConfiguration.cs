@@ -16,7 +16,7 @@ namespace brisaRex
 
         /// <summary>
         /// The registered install folder once installed, else the folder the exe runs from; both
-        /// end with a separator.
+        /// end with a separator. The registry writes '\' separators, which are made the platform's.
         /// </summary>
         public static string AppPath
         {
@@ -25,7 +25,7 @@ namespace brisaRex
                 string location = RegistryEditor.BrisaRexInstallLocation();
                 if (string.IsNullOrEmpty(location))
                     location = Application.StartupPath + Path.DirectorySeparatorChar;
-                return location;
+                return location.Replace('\\', Path.DirectorySeparatorChar);
             }
         }
     }
