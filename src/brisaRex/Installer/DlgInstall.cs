@@ -125,10 +125,6 @@ namespace brisaRex.Installer
 			{
 				StartWork();
 			}
-			if (e.TabPage == tabPageComplete)
-			{
-				PlaceStartAppBox();
-			}
 		}
 
 		protected override void OnShown(EventArgs e)
@@ -138,21 +134,6 @@ namespace brisaRex.Installer
 			// event may come.
 			if (spInstallPages.SelectedTab == tabPageProgress)
 				StartWork();
-		}
-
-		/// <summary>
-		/// Puts the start tick box under the page's second message, wherever the page's own
-		/// scaling has put that label.
-		/// </summary>
-		private void PlaceStartAppBox()
-		{
-			var found = PageComplete.Controls.Find("lblMessageSecond", true);
-			if (found.Length == 0)
-				return;
-			var at = Point.Empty;
-			for (Control c = found[0]; c != null && c != tabPageComplete; c = c.Parent)
-				at.Offset(c.Location);
-			cbStartApp.Location = new Point(at.X, at.Y + found[0].Height + 12);
 		}
 
 		private void btnBrowse_Click(object sender, EventArgs e)
@@ -557,7 +538,7 @@ namespace brisaRex.Installer
 			cbStartApp.CheckState = CheckState.Checked;
 			cbStartApp.Font = new Font("Tahoma", 9.75F, FontStyle.Regular, GraphicsUnit.Point, 204);
 			cbStartApp.ForeColor = Color.FromArgb(86, 86, 86);
-			cbStartApp.Location = new Point(160, 178);
+			cbStartApp.Location = new Point(160, 225);
 			cbStartApp.Name = "cbStartApp";
 			cbStartApp.Size = new Size(300, 24);
 			cbStartApp.TabIndex = 1;

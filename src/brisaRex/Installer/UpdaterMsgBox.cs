@@ -27,16 +27,6 @@ namespace brisaRex.Installer
 			lblText.Text = text;
 			cbConfirm.Text = checkText;
 			cbConfirm.Checked = isChecked;
-
-			if (string.IsNullOrEmpty(text))
-			{
-				// Without a text the tick box and the buttons move up into its place.
-				lblText.Visible = false;
-				var shift = cbConfirm.Top - lblText.Top;
-				foreach (var c in new Control[] { cbConfirm, btnYes, btnNo })
-					c.Top -= shift;
-				ClientSize = new Size(ClientSize.Width, ClientSize.Height - shift);
-			}
 		}
 
 		public bool IsConfirmed
