@@ -367,7 +367,7 @@ namespace brisaRex
 
 				if (result == DialogResult.Yes)
 				{
-					Process.Start(String.Format("{0}\\{1}", dir, ProgramInfo.ExecutableName()));
+					Process.Start(Path.Combine(dir, ProgramInfo.ExecutableName()));
 				}
 
 				// The exception is thrown whether or not the other copy was started. Main catches

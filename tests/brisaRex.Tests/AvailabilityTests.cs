@@ -67,5 +67,20 @@ namespace brisaRex.Tests
                 Assert.Equal(1, form.testing);
             CLIParser.ParseCLI(new string[0]);
         }
+
+        [Fact]
+        public void TechnicalWorkNotice_OpensWithItsMessage_AndClosing_ReturnsFromShowDialog()
+        {
+            string text = null;
+            using (var form = new TechnicalWorkForm())
+                Stands.Drive<TechnicalWorkForm>(() => form.ShowDialog(), shown =>
+                {
+                    text = ((Label)Stands.Get(shown, "labelInfoMessage")).Text;
+                    shown.Close();
+                    return true;
+                });
+            Assert.StartsWith("Уважаемые пользователи!", text);
+            Assert.Contains("Мы проводим технические работы", text);
+        }
     }
 }

@@ -158,6 +158,8 @@ namespace brisaRex.Tests
             UpdaterConfiguration.settings.UseProxy = false;
             string file = ProxySettingsProvider.FileName;
             string backup = File.Exists(file) ? File.ReadAllText(file) : null;
+            string savedPort = new Settings().ProxyPort, portAfterWrongTry = null;
+            int tries = 0;
             var server = Stands.Serve(Path.GetDirectoryName(root), port);
             try
             {
@@ -167,18 +169,21 @@ namespace brisaRex.Tests
                     {
                         if (((TabControl)Stands.Get(form, "spUpdatePages")).SelectedTab.Name == "tabPageError")
                         {
+                            if (tries == 1)
+                                portAfterWrongTry = new Settings().ProxyPort;
                             Stands.Click(form, "PageError_BackButton_Click");
                             return false;
                         }
                         object page = Stands.Get(form, "PageConnectionControl");
                         ((CheckBox)Stands.Get(page, "chkUseProxy")).Checked = true;
                         ((TextBox)Stands.Get(page, "txtProxyUrl")).Text = "127.0.0.1";
-                        ((TextBox)Stands.Get(page, "txtProxyPort")).Text = port.ToString();
+                        ((TextBox)Stands.Get(page, "txtProxyPort")).Text = tries++ == 0 ? "8o8o" : port.ToString();
                         Stands.Click(page, "pbtnConnectionNext_Click");
-                        return true;
+                        return tries == 2;
                     });
                     Assert.Equal(DialogResult.OK, dlg.DialogResult);
                 }
+                Assert.Equal(savedPort, portAfterWrongTry);
                 Assert.Equal(port.ToString(), new Settings().ProxyPort);
                 Assert.True(RunWizard());
                 Assert.Equal("1.0.0.1", File.ReadAllText(AppFile("talneren16.version.txt")));

@@ -231,6 +231,7 @@ namespace brisaRex.Common
                 "8-800-000-00-00,{0}8 (000) 000 00 01 (Нижний Новгород),{0}8 (000) 000 00 02 (Москва).",
                 Environment.NewLine,
                 string.IsNullOrEmpty(timeIntervalTo) ? " в данный момент" : timeIntervalTo);
+            labelInfoMessage.Text = _errorString;
         }
 
         /// <summary>
@@ -277,7 +278,7 @@ namespace brisaRex.Common
             this.labelInfoMessage.Font = new Font("Tahoma", 15.75F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(204)));
             this.labelInfoMessage.ForeColor = Color.FromArgb(60, 78, 99);
             this.labelInfoMessage.Location = new Point(12, 138);
-            this.labelInfoMessage.MaximumSize = new Size(633, 0);
+            this.labelInfoMessage.MaximumSize = new Size(633, 355);
             this.labelInfoMessage.Name = "labelInfoMessage";
             this.labelInfoMessage.Size = new Size(0, 25);
             this.labelInfoMessage.TabIndex = 7;

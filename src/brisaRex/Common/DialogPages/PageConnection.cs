@@ -9,9 +9,9 @@ using brisaRex.Utilities;
 namespace brisaRex.Common.DialogPages
 {
     /// <summary>
-    /// Proxy settings page. The Next button saves and applies the settings, then reads the first
-    /// module's version from the update server: success raises ConnectionСheckCompleted, any
-    /// failure raises ComponentException with the exception.
+    /// Proxy settings page. The Next button applies the settings, then reads the first module's
+    /// version from the update server: success saves the settings and raises
+    /// ConnectionСheckCompleted, any failure raises ComponentException with the exception.
     /// </summary>
     public class PageConnection : UserControl
     {
@@ -72,13 +72,13 @@ namespace brisaRex.Common.DialogPages
                 settings.UseProxyAuth = chkUseProxyAuth.Checked;
                 settings.ProxyUser = txtProxyUser.Text;
                 settings.ProxyPassword = txtProxyPassword.Text;
-                settings.Save();
                 NetworkTester.ResetGlobalProxyToSavedSettings();
 
                 using (var updater = new ModuleUpdater(AppUpdater.GetModulesNames()[0], settings.ServerUpdaterUrl, false))
                 {
                     var version = updater.ServerVersion;
                 }
+                settings.Save();
             }
             catch (Exception exception)
             {
