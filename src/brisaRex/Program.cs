@@ -64,7 +64,7 @@ namespace brisaRex
 						// still missing.
 						if (!File.Exists("admin_marker"))
 						{
-							File.Create("admin_marker");
+							File.Create("admin_marker").Dispose();
 
 							// If elevation fails, the loop repeats until the user chooses No.
 							// Choosing Yes continues without admin rights. A successful relaunch
@@ -236,7 +236,7 @@ namespace brisaRex
 					{
 						WorkingDirectory = Environment.CurrentDirectory,
 						FileName = talnerenApp,
-						Arguments = String.Join(" ", args)
+						Arguments = String.Join(" ", args.Select(arg => "\"" + arg + "\""))
                     });
 				}
 			}
@@ -264,7 +264,7 @@ namespace brisaRex
 				// CodeBase gives a file URI of the entry assembly; it is started through the shell
 				// with the runas verb.
 				processStartInfo.FileName = Assembly.GetEntryAssembly().CodeBase;
-				processStartInfo.Arguments = String.Join(" ", args);
+				processStartInfo.Arguments = String.Join(" ", args.Select(arg => "\"" + arg + "\""));
 				processStartInfo.Verb = "runas";
 				
 				try

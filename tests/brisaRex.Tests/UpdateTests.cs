@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Windows.Forms;
 using brisaRex.Installer;
@@ -61,13 +62,29 @@ namespace brisaRex.Tests
                 Path.Combine(stage, "readme.txt"));
         }
 
-        /// <summary>Update as Program.PerformUpdate runs it: Next, then Done or Exit.</summary>
         internal static bool RunWizard(params string[] args)
+        {
+            return RunWizard(new Queue<Func<string>>(), args);
+        }
+
+        /// <summary>
+        /// Update as Program.PerformUpdate runs it: Next, then Done or Exit. Each error box is
+        /// answered by the next of answers, which returns the box's click handler.
+        /// </summary>
+        static bool RunWizard(Queue<Func<string>> answers, params string[] args)
         {
             CLIParser.ParseCLI(args);
             bool result = false;
+            Form answered = null;
             Stands.Drive<DlgUpdate>(() => result = AppUpdater.Update(args), dlg =>
             {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (box != null && box != answered)
+                {
+                    string handler = answers.Dequeue()();
+                    box.BeginInvoke((Action)(() => Stands.Click(box, handler)));
+                    answered = box;
+                }
                 string page = ((TabControl)Stands.Get(dlg, "spUpdatePages")).SelectedTab.Name;
                 if (page == "tabPageBegin")
                     Stands.Click(dlg, "btnBeginNext_Click");
@@ -128,11 +145,13 @@ namespace brisaRex.Tests
         {
             Publish("1.0.0.1", "1.0.0.1");
             Publish("1.0.0.3", "1.0.0.3", "_testing");
+            File.Delete(Path.Combine(root, "updater16/_testing/updater16.version.txt"));
             var server = Stands.Serve(Path.GetDirectoryName(root), port);
             try
             {
                 Assert.True(RunWizard("/testing"));
                 Assert.Equal("1.0.0.3", File.ReadAllText(AppFile("talneren16.version.txt")));
+                Assert.Equal("1.0.0.1", File.ReadAllText(AppFile("updater16.version.txt")));
 
                 // A corrupt package
                 Publish("1.0.0.4", "1.0.0.3");
@@ -140,10 +159,52 @@ namespace brisaRex.Tests
                 Assert.False(RunWizard());
                 Assert.Equal("1.0.0.3", File.ReadAllText(AppFile("talneren16.version.txt")));
 
+                // A package that opens but fails the archive test (a local header differs)
+                Publish("1.0.0.5", "1.0.0.3");
+                string package = Path.Combine(root, "talneren16/1.0.0.5/talneren16_1.0.0.5.zip");
+                byte[] bytes = File.ReadAllBytes(package);
+                bytes[30] ^= 1;
+                File.WriteAllBytes(package, bytes);
+                Assert.False(RunWizard());
+                Assert.Equal("1.0.0.3", File.ReadAllText(AppFile("talneren16.version.txt")));
+
                 // A missing version file, with nothing else to update
                 Publish("1.0.0.3", "1.0.0.3");
                 File.Delete(Path.Combine(root, "updater16/_current/updater16.version.txt"));
                 Assert.False(RunWizard());
+
+                // A preinstall rule that can't be read: the error page, and the error in the log
+                Publish("1.0.0.6", "1.0.0.3");
+                File.WriteAllText(Path.Combine(root, "preinstall.xml"),
+                    "<preinstall><removefile module=\"talneren16\" before=\"x\" name=\"y\"/></preinstall>");
+                Assert.False(RunWizard());
+                Assert.Contains("Exception raised while updating: ", File.ReadAllText("brisaRex.log"));
+            }
+            finally
+            {
+                Stands.Stop(server);
+            }
+        }
+
+        [Fact]
+        public void ExtractionError_RetryWritesTheWholeFile_AndIgnoreSkipsIt()
+        {
+            Publish("1.0.0.1", "1.0.0.1");
+            Directory.CreateDirectory(AppFile("uninstall.lst"));    // the console can't be recorded
+            Directory.CreateDirectory(AppFile("docs/data.txt"));    // data.txt can't be written
+            var answers = new Queue<Func<string>>(new Func<string>[]
+            {
+                () => { Directory.Delete(AppFile("uninstall.lst")); return "RetryClick"; },
+                () => "IgnoreClick"
+            });
+            var server = Stands.Serve(Path.GetDirectoryName(root), port);
+            try
+            {
+                Assert.True(RunWizard(answers));
+                Assert.Empty(answers);
+                Assert.True(FileHasher.VerifyMd5Hash(AppFile("TorbetraAdminConsole.exe"), Md5(Path.Combine(stage, "TorbetraAdminConsole.exe"))));
+                Assert.True(Directory.Exists(AppFile("docs/data.txt")));
+                Assert.Equal("1.0.0.1", File.ReadAllText(AppFile("talneren16.version.txt")));
             }
             finally
             {

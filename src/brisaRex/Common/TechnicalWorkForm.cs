@@ -18,6 +18,7 @@ namespace brisaRex.Common
     {
         //основной шрифт
         private readonly PrivateFontCollection _fonts = new PrivateFontCollection();
+        private IntPtr _fontPtr;
         private string _errorString;
 
         private IContainer components;
@@ -38,11 +39,12 @@ namespace brisaRex.Common
             int fontLength = Resources.PTSansRegular.Length;
             byte[] fontdata = Resources.PTSansRegular;
             // AddMemoryFont takes a pointer and a length, not a managed array, so the embedded
-            // font bytes are copied into unmanaged memory first.
+            // font bytes are copied into unmanaged memory first. The collection reads that memory
+            // while it is in use, so it is freed in Dispose.
             IntPtr fontPtr = Marshal.AllocCoTaskMem(fontLength);
             Marshal.Copy(fontdata, 0, fontPtr, fontLength);
             _fonts.AddMemoryFont(fontPtr, fontLength);
-            Marshal.FreeCoTaskMem(fontPtr);
+            _fontPtr = fontPtr;
 
             label3.Text = availableText;
             // Kept for Load, which assigns the text again after switching label3 to the embedded
@@ -76,6 +78,12 @@ namespace brisaRex.Common
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                _fonts.Dispose();
+                Marshal.FreeCoTaskMem(_fontPtr);
+                _fontPtr = IntPtr.Zero;
             }
             base.Dispose(disposing);
         }
@@ -185,6 +193,7 @@ namespace brisaRex.Common
     {
         //основной шрифт
         private readonly PrivateFontCollection _fonts = new PrivateFontCollection();
+        private IntPtr _fontPtr;
         private readonly string _errorString;
 
         private IContainer components;
@@ -200,7 +209,7 @@ namespace brisaRex.Common
             IntPtr fontPtr = Marshal.AllocCoTaskMem(fontLength);
             Marshal.Copy(fontdata, 0, fontPtr, fontLength);
             _fonts.AddMemoryFont(fontPtr, fontLength);
-            Marshal.FreeCoTaskMem(fontPtr);
+            _fontPtr = fontPtr;
 
             // DateTime comparison ignores Kind, so the current time must be converted to UTC
             // before it is checked against the UTC bounds.
@@ -262,6 +271,12 @@ namespace brisaRex.Common
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                _fonts.Dispose();
+                Marshal.FreeCoTaskMem(_fontPtr);
+                _fontPtr = IntPtr.Zero;
             }
             base.Dispose(disposing);
         }

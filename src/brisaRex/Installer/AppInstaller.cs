@@ -52,6 +52,13 @@ namespace brisaRex.Installer
                             System.IO.File.Delete(Path.Combine(
                                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                 String.Format("TORBETRA\\{0}\\", Resources.ApplicationName)), "user.config"));
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        // A missing settings folder must not keep the logs and the database.
+                        try
+                        {
                             System.IO.File.Delete(Path.Combine(UpdaterConfiguration.AppPath,
                                 System.Reflection.Assembly.GetExecutingAssembly().GetName().Name + ".log"));
                             System.IO.File.Delete(Path.Combine(UpdaterConfiguration.AppPath,

@@ -29,7 +29,7 @@ namespace brisaRex.Updater
 		/// Run updater app
 		/// </summary>
 		/// <param name="args">String array of arguments</param>
-		/// <returns>True if the self update completed or the update dialog ended with OK</returns>
+		/// <returns>True if the update dialog ended with OK; a completed self update restarts the original executable and exits</returns>
 		public static bool Update(string[] args)
 		{
 			Utilities.UninstallList.Filename = string.Format("{0}\\{1}", Utilities.RegistryEditor.BrisaRexInstallLocation(), Properties.Resources.Builtin_UninstallFilename);
@@ -43,8 +43,9 @@ namespace brisaRex.Updater
 						return true;
 					}
 				}
-				catch
+				catch(Exception exc)
 				{
+					LogError("Self update failed: " + exc.Message);
 				}
 			}
 
@@ -112,7 +113,7 @@ namespace brisaRex.Updater
 			if(File.Exists(tempUpdater))
 			{
 				LogInfo("Initiating self update");
-				System.Diagnostics.Process.Start(tempUpdater, string.Join(" ", args) + " /selfupdate");
+				System.Diagnostics.Process.Start(tempUpdater, string.Join(" ", args.Select(arg => "\"" + arg + "\"")) + " /selfupdate");
 				LogInfo("Self update Initiated. Now Exiting...");
 				return 0;
 			}
@@ -126,10 +127,10 @@ namespace brisaRex.Updater
 
 
 		/// <summary>
-		/// Overwrite updater app executable if needed
+		/// Overwrite updater app executable if needed, then start it with the other arguments and exit
 		/// </summary>
 		/// <param name="args">String array of arguments</param>
-		/// <returns>True if the executable was overwritten</returns>
+		/// <returns>False if this is not a self update call</returns>
 		private static bool OverwriteExecutable(string[] args)
 		{
 			LogInfo("Running in self update mode");
@@ -143,20 +144,22 @@ namespace brisaRex.Updater
 
 				File.Copy(originalName, originalExecutable, true);
 
-				string updaterVersionFile = Utilities.ProgramInfo.ExecutableName() + "_new.version.txt";
+				string updaterVersionFile = Path.Combine(UpdaterConfiguration.AppPath, Utilities.ProgramInfo.ExecutableName() + "_new.version.txt");
 				if(File.Exists(updaterVersionFile))
 				{
 					string[] versions = File.ReadAllLines(updaterVersionFile);
-					File.WriteAllText(versions[1], versions[0]);
+					File.WriteAllText(Path.Combine(UpdaterConfiguration.AppPath, versions[1]), versions[0]);
 					File.Delete(updaterVersionFile);
 				}
 
 				string argsString = "";
 				foreach(string arg in args)
 				{
-					if(!arg.ToUpper().EndsWith("SELFUPDATE")) { argsString += arg + " "; }
+					if(!arg.ToUpper().EndsWith("SELFUPDATE")) { argsString += "\"" + arg + "\" "; }
 				}
+				System.Diagnostics.Process.Start(originalExecutable, argsString);
 				LogInfo("Self update completed. Exiting...");
+				Environment.Exit(0);
 				return true;
 			}
 			else
@@ -213,7 +216,11 @@ namespace brisaRex.Updater
 
 				try
 				{
-					doc = XDocument.Load(XmlReader.Create(client.OpenRead(uri)));
+					using(Stream stream = client.OpenRead(uri))
+					using(XmlReader reader = XmlReader.Create(stream))
+					{
+						doc = XDocument.Load(reader);
+					}
 				}
 				catch(System.Net.WebException exc)
 				{

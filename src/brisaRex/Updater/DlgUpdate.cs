@@ -103,10 +103,11 @@ namespace brisaRex.Updater
 				var newerVersions = new List<ModuleUpdater>();
 				foreach (var name in modulesNames)
 				{
+					ModuleUpdater modUpdater = null;
 					try
 					{
 						AppUpdater.LogInfo(string.Format("Initializing update for {0}", name));
-						var modUpdater = new ModuleUpdater(name, Server, CLIParser.localupdate_mode);
+						modUpdater = new ModuleUpdater(name, Server, CLIParser.localupdate_mode);
 						if (CLIParser.RepairModeEnabled)
 						{
 							// Repair mode targets the server version, so every module is updated
@@ -141,6 +142,10 @@ namespace brisaRex.Updater
 								modUpdater.Dispose();
 							}
 						}
+						else
+						{
+							modUpdater.Dispose();
+						}
 
 					}
 					catch (Exception exception)
@@ -149,6 +154,7 @@ namespace brisaRex.Updater
 						// remaining modules are still checked.
 						e.Result = false;
 						AppUpdater.LogError(string.Format("Exception raised while initializing update for {0} : {1}", name, exception.Message));
+						modUpdater?.Dispose();
 					}
 				}
 
@@ -211,11 +217,12 @@ namespace brisaRex.Updater
 				}
 
 			}
-			catch (Exception)
+			catch (Exception exception)
 			{
 				e.Result = false;
+				AppUpdater.LogError("Exception raised while updating: " + exception);
 
-				spUpdatePages.SelectedTab = tabPageError;
+				BeginInvoke((Action)(() => spUpdatePages.SelectedTab = tabPageError));
 			}
 
 		}
@@ -456,7 +463,7 @@ namespace brisaRex.Updater
 			btnBeginNext.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			btnBeginNext.BackColor = Color.Transparent;
 			btnBeginNext.BackgroundImageLayout = ImageLayout.Stretch;
-			btnBeginNext.DialogResult = DialogResult.Cancel;
+			btnBeginNext.DialogResult = DialogResult.None;
 			btnBeginNext.ImageDisabled = Properties.Resources.button_next_disabled;
 			btnBeginNext.ImageDown = Properties.Resources.button_next_down;
 			btnBeginNext.ImageOver = Properties.Resources.button_next_over;

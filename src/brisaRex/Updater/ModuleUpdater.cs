@@ -99,6 +99,8 @@ namespace brisaRex.Updater
                     // Delete temporary directory
                     if (Directory.Exists(tmpdir))
                         Directory.Delete(tmpdir, true);
+                    downloader.Dispose();
+                    downloadLock.Close();
                 }
                 disposed = true;
             }
@@ -143,7 +145,17 @@ namespace brisaRex.Updater
                 string verFile;
                 // Download current version for specified module
                 verFile = string.Format("{0}/{1}/{0}.version.txt", moduleName,AppUpdater.CurrentVersionPath);
-                if (!DownloadFile(updateServerUri, verFile))
+                bool downloaded;
+                try
+                {
+                    downloaded = DownloadFile(updateServerUri, verFile);
+                }
+                catch (Exception) when (CLIParser.TestingModeEnabled)
+                {
+                    // DownloadFile throws on failure; testing mode then falls back to the default path.
+                    downloaded = false;
+                }
+                if (!downloaded)
                     if (CLIParser.TestingModeEnabled)
                     {
                         verFile = string.Format("{0}/{1}/{0}.version.txt", moduleName, AppUpdater.DefaultVersionPath);
@@ -495,6 +507,8 @@ namespace brisaRex.Updater
                         using (ZipFile zip = new ZipFile(Path.Combine(tmpdir, pkgname)))
                             if (zip.TestArchive(false))
                                 break;
+                            else
+                                throw new ZipException("Archive test failed");
                     }
                     catch (Exception e)
                     {
@@ -592,19 +606,28 @@ namespace brisaRex.Updater
                                 }
                             }
                             AppUpdater.LogFileInfo(string.Format("Extracting from: {0}\\{1} to {2}", pkgspath, pkgname, fullUpdFileName));
+                            // The entry is read once, so that a retry writes it whole again.
+                            MemoryStream entryData = null;
                             do try
                                 {
                                     some_problem = false;
+                                    if (entryData == null)
+                                    {
+                                        MemoryStream buffer = new MemoryStream();
+                                        inputStream.CopyTo(buffer);
+                                        entryData = buffer;
+                                    }
+                                    entryData.Position = 0;
                                     if (File.Exists(fullUpdFileName))
                                         File.Delete(fullUpdFileName);
                                     using (FileStream streamWriter = File.Create(fullUpdFileName))
                                     {
-                                        Int64 fileLength = inputStream.Length;
+                                        Int64 fileLength = entryData.Length;
                                         int size = 0;
                                         Int64 bytesRead = 0;
 
                                         byte[] data = new byte[2048];
-                                        while ((size = inputStream.Read(data, 0, data.Length)) > 0)
+                                        while ((size = entryData.Read(data, 0, data.Length)) > 0)
                                         {
                                             streamWriter.Write(data, 0, size);
                                             bytesRead += size;
@@ -634,7 +657,7 @@ namespace brisaRex.Updater
                                             break;
                                         case DialogResult.Ignore:
                                             some_problem = false;
-                                            throw;
+                                            break;
                                         default:
                                             AppUpdater.LogError("Unpacking ERROR");
                                             throw new Exception("Unpacking ERROR");

@@ -92,8 +92,8 @@ namespace brisaRex.Utilities
 
             // CreateSubKey on the command path would create these too. KeysExist checks all five
             // paths.
-            Registry.ClassesRoot.CreateSubKey(RegKeyOpen);
-            Registry.ClassesRoot.CreateSubKey(RegKeyShell);
+            Registry.ClassesRoot.CreateSubKey(RegKeyOpen).Close();
+            Registry.ClassesRoot.CreateSubKey(RegKeyShell).Close();
             using (var key = Registry.ClassesRoot.CreateSubKey(RegKeyRoot))
             {
                 key.SetValue("", "Talneren 1.7");
