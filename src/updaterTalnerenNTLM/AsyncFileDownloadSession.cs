@@ -18,7 +18,7 @@ namespace updaterTalnerenNTLM
         private byte[] receiveBuffer;
         /// <summary>
         /// Tracks one asynchronous receive: accumulates bytes until they parse as a complete
-        /// response, then invokes the callback once.
+        /// response or the connection ends, then invokes the callback once.
         /// </summary>
         public AsyncFileDownloadSession( System.AsyncCallback callback, object state )
         {
@@ -53,19 +53,18 @@ namespace updaterTalnerenNTLM
         {
             // AsyncSocket must already be connected and the request sent before this is called.
             bool WillRaiseEvent = AsyncSocket.ReceiveAsync(AsyncEventArgs);
-            // A synchronous completion raises no Completed event, so those bytes would never be
-            // copied; this path throws instead of handling them.
+            // A synchronous completion raises no Completed event, so its bytes are handled here.
             if (!WillRaiseEvent)
             {
-                throw new Exception(WillRaiseEvent.ToString());
+                SockAsyncEventArgs_Completed(AsyncSocket, AsyncEventArgs);
             }
         }
 
 
         public void SockAsyncEventArgs_Completed(object sender, SocketAsyncEventArgs e)
         {
-            // A zero-byte receive means the peer closed; the session then stops without invoking
-            // the callback and IsCompleted stays false.
+            // A zero-byte receive means the peer closed; that, or a socket error, ends the session
+            // with what was received.
             if (e.LastOperation == SocketAsyncOperation.Receive && e.BytesTransferred != 0)
             {
                 // Get prefix
@@ -96,6 +95,11 @@ namespace updaterTalnerenNTLM
                     // already held.
                     PostReceive();
                 }
+            }
+            else
+            {
+                IsCompleted = true;
+                AsyncCallback(this.AsyncResult);
             }
         }
     }

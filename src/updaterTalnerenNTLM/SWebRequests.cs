@@ -276,12 +276,17 @@ namespace updaterTalnerenNTLM
             // The async result must come from BeginGetResponse on this class, otherwise the cast
             // gives null.
             var session = (asyncResult as AsyncResult).Session as AsyncFileDownloadSession;
+            // A socket error that ended the receive fails the request, as Receive does in
+            // GetSResponse.
+            if (session.AsyncEventArgs.SocketError != SocketError.Success)
+                throw new SocketException((int)session.AsyncEventArgs.SocketError);
             var responseMessage = new SHttpWebResponse(session.AsyncBuffer, session.AsyncReceived);
             
             // Honors a proxy request to close so the socket is not reused.
             if(responseMessage.Headers["Proxy-Connection"] != null && responseMessage.Headers["Proxy-Connection"].ToLower() == "close")
             {
                 session.AsyncSocket.Disconnect(true);
+                session.AsyncSocket.Close();
                 session.AsyncSocket = null;
             }
             
@@ -331,12 +336,10 @@ namespace updaterTalnerenNTLM
                         Session[string.Format("{0}:{1}", this._requestUri.Host, this._requestUri.Port)] = redirectMatch.Value;
                     }
 
-                    // Only the path of Location is kept; scheme and host come from the current
-                    // request, and the port is dropped. Only one redirect is followed.
-                    var uri = new Uri(string.Format("{0}://{1}/{2}",
-                        this.RequestUri.Scheme,
-                        this.RequestUri.Host,
-                        response.Headers["Location"].TrimStart('/')));
+                    // Location is taken relative to the current request, so a path keeps its
+                    // scheme, host and port and an absolute URL stays whole. Only one redirect is
+                    // followed.
+                    var uri = new Uri(this.RequestUri, response.Headers["Location"]);
                     return GetSResponse(uri, ref this._proxySocket);
                 case HttpStatusCode.OK:
                     return response;
@@ -503,7 +506,8 @@ namespace updaterTalnerenNTLM
 
                 using (var _swr = new SHttpWebResponse(this._responseBuffer, this._responseReceived))
                 {
-                    if (_swr.Complete) break;
+                    // A 200 to CONNECT opens the tunnel and has no body, so its head is all of it.
+                    if (_swr.Complete || this.Method == "CONNECT" && _swr.StatusCode == HttpStatusCode.OK && _swr.Content != null) break;
                 }
             }
 
@@ -513,6 +517,7 @@ namespace updaterTalnerenNTLM
             if (response.Headers["Proxy-Connection"] != null && response.Headers["Proxy-Connection"].ToLower() == "close")
             {
                 connection.Disconnect(true);
+                connection.Close();
                 connection = null;
             }
 
@@ -622,6 +627,9 @@ namespace updaterTalnerenNTLM
             {
                 if (this.isChunked && this.hasAllChunks)
                     return true;
+                // Without a length header the body ends only where the connection closes.
+                if (!this.isChunked && Headers != null && Headers["Content-Length"] == null)
+                    return false;
                 // Head plus the 4-byte blank line plus body: a 100-byte head with Content-Length
                 // 50 needs 154 bytes.
                 var target =

@@ -15,7 +15,7 @@ namespace updaterTalnerenNTLM
         /// </summary>
         public WebRequest Create(Uri uri)
         {
-            var wr = new SHttpWebRequest(new Uri(uri.AbsoluteUri.Replace("talneren-http", "http")));
+            var wr = new SHttpWebRequest(new Uri("http" + uri.AbsoluteUri.Substring(uri.Scheme.Length)));
             wr.Proxy = WebRequest.DefaultWebProxy;
             return wr;
         }

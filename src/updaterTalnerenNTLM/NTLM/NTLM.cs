@@ -170,24 +170,24 @@ namespace updaterTalnerenNTLM.NTLM
         }
 
         /// <summary>
-        /// OEM is checked before Unicode, so when both flags are set ASCII is used.
+        /// Unicode is checked before OEM, so when both flags are set Unicode is used.
         /// </summary>
         public byte[] GetStringBytes(string str)
         {
-            if (this.HasFlags(FLAGS.NEGOTIATE_OEM))
-                return Encoding.ASCII.GetBytes(str);
-            else if (this.HasFlags(FLAGS.NEGOTIATE_UNICODE))
+            if (this.HasFlags(FLAGS.NEGOTIATE_UNICODE))
                 return Encoding.Unicode.GetBytes(str);
+            else if (this.HasFlags(FLAGS.NEGOTIATE_OEM))
+                return Encoding.ASCII.GetBytes(str);
             else
                 throw new InvalidDataException("NTLM_FLAGS: Encoding not set");
         }
 
         public string GetEncodedString(byte[] bytes)
         {
-            if (this.HasFlags(FLAGS.NEGOTIATE_OEM))
-                return Encoding.ASCII.GetString(bytes);
-            else if (this.HasFlags(FLAGS.NEGOTIATE_UNICODE))
+            if (this.HasFlags(FLAGS.NEGOTIATE_UNICODE))
                 return Encoding.Unicode.GetString(bytes);
+            else if (this.HasFlags(FLAGS.NEGOTIATE_OEM))
+                return Encoding.ASCII.GetString(bytes);
             else
                 throw new InvalidDataException("NTLM_FLAGS: Encoding not set");
         }
