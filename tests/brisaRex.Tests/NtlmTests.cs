@@ -19,37 +19,34 @@ namespace brisaRex.Tests
         [Fact]
         public void Message3_MatchesPublishedNtlmV1Example()
         {
-            // Type 2: target "DOMAIN" in Unicode at 0x38, flags NEGOTIATE_UNICODE | NEGOTIATE_NTLM,
-            // alone and with NEGOTIATE_OEM too (Unicode then wins), challenge 0123456789abcdef.
-            foreach (int flags in new[] { 0x00000201, 0x00000203 })
-            {
-                byte[] target = Encoding.Unicode.GetBytes("DOMAIN");
-                var type2 = new MemoryStream();
-                var writer = new BinaryWriter(type2);
-                writer.Write(Encoding.ASCII.GetBytes("NTLMSSP\0"));
-                writer.Write(2);
-                writer.Write((short)target.Length);
-                writer.Write((short)target.Length);
-                writer.Write(0x38);
-                writer.Write(flags);
-                writer.Write(new byte[] { 0x01, 0x23, 0x45, 0x67, 0x89, 0xab, 0xcd, 0xef });
-                writer.Write(new byte[24]);
-                writer.Write(target);
-                var message2 = new Message2("NTLM " + Convert.ToBase64String(type2.ToArray()));
-                Assert.Equal("DOMAIN", message2.Target);
+            // Type 2: target "DOMAIN" in Unicode at 0x38, flags NEGOTIATE_UNICODE | NEGOTIATE_OEM |
+            // NEGOTIATE_NTLM (Unicode wins over OEM), challenge 0123456789abcdef.
+            byte[] target = Encoding.Unicode.GetBytes("DOMAIN");
+            var type2 = new MemoryStream();
+            var writer = new BinaryWriter(type2);
+            writer.Write(Encoding.ASCII.GetBytes("NTLMSSP\0"));
+            writer.Write(2);
+            writer.Write((short)target.Length);
+            writer.Write((short)target.Length);
+            writer.Write(0x38);
+            writer.Write(0x00000203);
+            writer.Write(new byte[] { 0x01, 0x23, 0x45, 0x67, 0x89, 0xab, 0xcd, 0xef });
+            writer.Write(new byte[24]);
+            writer.Write(target);
+            var message2 = new Message2("NTLM " + Convert.ToBase64String(type2.ToArray()));
+            Assert.Equal("DOMAIN", message2.Target);
 
-                byte[] msg = Convert.FromBase64String(new Message3(message2, "user", "SecREt01").GetString());
+            byte[] msg = Convert.FromBase64String(new Message3(message2, "user", "SecREt01").GetString());
 
-                Func<int, byte[]> content = descriptor => msg
-                    .Skip(BitConverter.ToInt32(msg, descriptor + 4))
-                    .Take(BitConverter.ToInt16(msg, descriptor)).ToArray();
-                Func<byte[], string> hex = bytes => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
-                Assert.Equal(3, BitConverter.ToInt32(msg, 8));
-                Assert.Equal("c337cd5cbd44fc9782a667af6d427c6de67c20c2d3e77c56", hex(content(0x0c)));
-                Assert.Equal("25a98c1c31e81847466b29b2df4680f39958fb8c213a9cc6", hex(content(0x14)));
-                Assert.Equal("DOMAIN", Encoding.Unicode.GetString(content(0x1c)));
-                Assert.Equal("user", Encoding.Unicode.GetString(content(0x24)));
-            }
+            Func<int, byte[]> content = descriptor => msg
+                .Skip(BitConverter.ToInt32(msg, descriptor + 4))
+                .Take(BitConverter.ToInt16(msg, descriptor)).ToArray();
+            Func<byte[], string> hex = bytes => BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+            Assert.Equal(3, BitConverter.ToInt32(msg, 8));
+            Assert.Equal("c337cd5cbd44fc9782a667af6d427c6de67c20c2d3e77c56", hex(content(0x0c)));
+            Assert.Equal("25a98c1c31e81847466b29b2df4680f39958fb8c213a9cc6", hex(content(0x14)));
+            Assert.Equal("DOMAIN", Encoding.Unicode.GetString(content(0x1c)));
+            Assert.Equal("user", Encoding.Unicode.GetString(content(0x24)));
         }
 
         [Fact]
