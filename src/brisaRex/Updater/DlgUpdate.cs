@@ -322,7 +322,7 @@ namespace brisaRex.Updater
 			spUpdatePages.SelectedTab = tabPageError;
 		}
 
-		private void PageConnectionControl_ConnectionСheckCompleted(object sender, EventArgs e)
+		private void PageConnectionControl_ConnectionCheckCompleted(object sender, EventArgs e)
 		{
 			DialogResult = DialogResult.OK;
 			Close();
@@ -505,7 +505,7 @@ namespace brisaRex.Updater
 			PageConnectionControl.Name = "PageConnectionControl";
 			PageConnectionControl.Size = new Size(642, 324);
 			PageConnectionControl.TabIndex = 0;
-			PageConnectionControl.ConnectionСheckCompleted += PageConnectionControl_ConnectionСheckCompleted;
+			PageConnectionControl.ConnectionCheckCompleted += PageConnectionControl_ConnectionCheckCompleted;
 			PageConnectionControl.ComponentException += PageConnectionControl_ComponentException;
 
 			// tabPageProgress

@@ -11,7 +11,7 @@ namespace brisaRex.Common.DialogPages
     /// <summary>
     /// Proxy settings page. The Next button applies the settings, then reads the first module's
     /// version from the update server: success saves the settings and raises
-    /// ConnectionСheckCompleted, any failure raises ComponentException with the exception.
+    /// ConnectionCheckCompleted, any failure raises ComponentException with the exception.
     /// </summary>
     public class PageConnection : UserControl
     {
@@ -34,9 +34,9 @@ namespace brisaRex.Common.DialogPages
             InitializeComponent();
         }
 
-        public event EventHandler ConnectionСheckCompleted;
+        public event EventHandler ConnectionCheckCompleted;
         public event ErrorEventHandler ComponentException;
-        protected virtual void OnConnectionСheckCompleted(EventArgs e) { if (ConnectionСheckCompleted != null) { this.ConnectionСheckCompleted(this, e); } }
+        protected virtual void OnConnectionCheckCompleted(EventArgs e) { if (ConnectionCheckCompleted != null) { this.ConnectionCheckCompleted(this, e); } }
         protected virtual void OnComponentException(ErrorEventArgs e) { if (ComponentException != null) { this.ComponentException(this, e); } }
 
         protected override void OnLoad(EventArgs e)
@@ -89,7 +89,7 @@ namespace brisaRex.Common.DialogPages
             {
                 Cursor.Current = Cursors.Default;
             }
-            OnConnectionСheckCompleted(EventArgs.Empty);
+            OnConnectionCheckCompleted(EventArgs.Empty);
         }
 
         private void InitializeComponent()
