@@ -32,7 +32,7 @@ namespace brisaRex
 			CLIParser.LogArgs();
 
 			// явно перешли по ссылке
-			if (HasAdministratorRules())
+			if (HasAdministratorRights())
 			{
 				var destAppPath = UpdaterConfiguration.AppPath;
 				if(CLIParser.EndUpdateSession)
@@ -162,7 +162,7 @@ namespace brisaRex
 					// Waiting for a PID, waiting for or killing the console, and uninstalling run
 					// in this order. A failure in any step is logged and ends the program.
 					if (!String.IsNullOrEmpty(CLIParser.WaitPidForExit))
-						WaitUntillProcessIdEnds();
+						WaitUntilProcessIdEnds();
 					// запускается с ключем /waittalneren до запуска updater.exe с коммандной строкой /uninstall
 					// ждем пока завершится процесс talneren
 					if (CLIParser.WaitTalnerenForExit)
@@ -226,7 +226,7 @@ namespace brisaRex
 			{
 				// When elevated, the console is started as the desktop user rather than with admin
 				// rights, and command-line arguments are not passed on.
-				if(HasAdministratorRules())
+				if(HasAdministratorRights())
 				{ 
 					ProcessHelper.RunAsDesktopUser(talnerenApp, string.Empty);
 				}
@@ -256,7 +256,7 @@ namespace brisaRex
 			// Returns true without relaunching when already elevated. On a successful relaunch the
 			// process exits, so false means only that the elevated start failed, for example
 			// because the prompt was refused.
-			if (!HasAdministratorRules())
+			if (!HasAdministratorRights())
 			{
 				var processStartInfo = new System.Diagnostics.ProcessStartInfo();
 				processStartInfo.UseShellExecute = true;
@@ -283,7 +283,7 @@ namespace brisaRex
 			return true;
 		}
 
-		static private bool HasAdministratorRules()
+		static private bool HasAdministratorRights()
 		{
 			WindowsIdentity identity = WindowsIdentity.GetCurrent();
 			WindowsPrincipal principal = new WindowsPrincipal(identity);
@@ -472,7 +472,7 @@ namespace brisaRex
 		}
 
 
-		static private void WaitUntillProcessIdEnds()
+		static private void WaitUntilProcessIdEnds()
 		{
 			try
 			{

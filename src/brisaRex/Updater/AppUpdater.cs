@@ -185,7 +185,7 @@ namespace brisaRex.Updater
 			}
 		}
 
-		private static bool IsActionReqiured(XElement file, Version targetVersion)
+		private static bool IsActionRequired(XElement file, Version targetVersion)
 		{
 			int actionRequired = 0;
 
@@ -241,11 +241,11 @@ namespace brisaRex.Updater
 				Version tgtVer;
 
 				var removeFiles = from file in doc.Root.Elements("removefile")
-								  where file.Attribute("module") != null && versions.TryGetValue(file.Attribute("module").Value, out tgtVer) && IsActionReqiured(file, tgtVer)
+								  where file.Attribute("module") != null && versions.TryGetValue(file.Attribute("module").Value, out tgtVer) && IsActionRequired(file, tgtVer)
 								  select file;
 
 				var removeDirs = from file in doc.Root.Elements("removedir")
-								 where file.Attribute("module") != null && versions.TryGetValue(file.Attribute("module").Value, out tgtVer) && IsActionReqiured(file, tgtVer)
+								 where file.Attribute("module") != null && versions.TryGetValue(file.Attribute("module").Value, out tgtVer) && IsActionRequired(file, tgtVer)
 								 select file;
 
 				foreach(var file in removeFiles)
