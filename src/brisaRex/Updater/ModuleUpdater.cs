@@ -26,7 +26,7 @@ namespace brisaRex.Updater
         string updateServerUri;             // Update server URI
         Version targetVersion = null;       // Target version
         private bool disposed = false;      // Cleared?
-        private string useLocalStorage = null;      // Local storage for updates
+        private string localStoragePath = null;      // Local storage for updates
         private bool isSelfUpdateRequested;
 
         private ExtendedWebClient downloader = null;     // Downloader
@@ -46,12 +46,12 @@ namespace brisaRex.Updater
             if (isLocalStorage)
             {
                 updateServerUri = null;
-                useLocalStorage = srvr;
+                localStoragePath = srvr;
             }
             else
             {
                 updateServerUri = srvr;
-                useLocalStorage = null;
+                localStoragePath = null;
             }
             tmpdir = Path.Combine(Path.GetTempPath(), "Update_" + moduleName);
             if (!Directory.Exists(tmpdir))
@@ -130,7 +130,7 @@ namespace brisaRex.Updater
         public bool HasNewerVersion()
         {
             Version serverVersion;
-            serverVersion = string.IsNullOrEmpty(useLocalStorage) ? ServerVersion : LocalUpdateVersion;
+            serverVersion = string.IsNullOrEmpty(localStoragePath) ? ServerVersion : LocalUpdateVersion;
             if (serverVersion != LocalVersion)
             {
                 targetVersion = serverVersion;
@@ -173,7 +173,7 @@ namespace brisaRex.Updater
                 string verFile;
                 // Get current version for specified module from checked out Update from local storage
                 verFile = string.Format("{0}/{1}/{0}.version.txt", moduleName, AppUpdater.DefaultVersionPath);
-                verFile = Path.Combine(useLocalStorage, verFile);
+                verFile = Path.Combine(localStoragePath, verFile);
                 return new Version(File.ReadAllText(verFile));
             }
         }
@@ -207,7 +207,7 @@ namespace brisaRex.Updater
         {
             string xmlFile = null;
             // Get catalogue from remote server or local storage
-            if (string.IsNullOrEmpty(useLocalStorage))
+            if (string.IsNullOrEmpty(localStoragePath))
             {
                 // Get obsolete file catalogue from remote storage
                 xmlFile = string.Format("{0}/{1}/{0}.xml", moduleName, targetVersion);
@@ -220,7 +220,7 @@ namespace brisaRex.Updater
             {
                 // Use obsolete file catalogue from local storage
                 xmlFile = string.Format("{0}/{1}/{0}.xml", moduleName, targetVersion);
-                xmlFile = Path.Combine(useLocalStorage, xmlFile);
+                xmlFile = Path.Combine(localStoragePath, xmlFile);
             }
             return xmlFile;
         }
@@ -533,7 +533,7 @@ namespace brisaRex.Updater
                 {
                     ZipEntry updEntry;
                     // Имя приложения, полученное из ProgramInfo
-                    string cruplName = ProgramInfo.ExecutableName();
+                    string updaterExeName = ProgramInfo.ExecutableName();
                     while ((updEntry = inputStream.GetNextEntry()) != null)
                     {
                         if (!IsWithinAppPath(updEntry.Name))
@@ -553,20 +553,18 @@ namespace brisaRex.Updater
                         updFile_FullName = updFile_FullName.Replace('\\', '/');
                         if (updFile_Folder.Length > 0)
                         {
-                            string upd_folder1 = UpdaterConfiguration.AppPath + updFile_Folder;
-                            if (!Directory.Exists(upd_folder1))
+                            string folder = UpdaterConfiguration.AppPath + updFile_Folder;
+                            if (!Directory.Exists(folder))
                             {
                                 Directory.CreateDirectory(UpdaterConfiguration.AppPath + updFile_Folder);
                                 
-                                upd_folder1 = updFile_Folder;
-                                string upd_folder2;
+                                folder = updFile_Folder;
                                 do
                                 {
-                                    UninstallList.Instance.AddItem(UpdaterConfiguration.AppPath + upd_folder1);
-                                    upd_folder2 = Path.GetDirectoryName(upd_folder1);
-                                    upd_folder1 = upd_folder2;
+                                    UninstallList.Instance.AddItem(UpdaterConfiguration.AppPath + folder);
+                                    folder = Path.GetDirectoryName(folder);
                                 }
-                                while (!string.IsNullOrEmpty(upd_folder2));
+                                while (!string.IsNullOrEmpty(folder));
 
                             }
                         }
@@ -574,7 +572,7 @@ namespace brisaRex.Updater
                         if (obsoleteFiles.BinarySearch(updFile_FullName.ToUpper()) >= 0 && updFile_Name != string.Empty)
                         {
                             string fullUpdFileName = Path.Combine(UpdaterConfiguration.AppPath, updEntry.Name);
-                            if(String.Compare(updFile_Name, cruplName, true) == 0 && File.Exists(fullUpdFileName)) {
+                            if(String.Compare(updFile_Name, updaterExeName, true) == 0 && File.Exists(fullUpdFileName)) {
                                 if (String.Compare(moduleName, "Updater16", true) != 0)
                                     continue;
                                 isSelfUpdateRequested = AppUpdater.selfupdate_trigger = true;
@@ -582,7 +580,7 @@ namespace brisaRex.Updater
                                 if(!File.Exists(fullUpdFileName + ".config"))
                                 {
                                     // Create the application configuration file
-                                    string manifest_new_name = Path.Combine(UpdaterConfiguration.AppPath, cruplName + ".config");
+                                    string manifest_new_name = Path.Combine(UpdaterConfiguration.AppPath, updaterExeName + ".config");
                                     if (!File.Exists(manifest_new_name))
                                     {
                                         string[] strs = new string[] {
@@ -622,15 +620,12 @@ namespace brisaRex.Updater
                                         File.Delete(fullUpdFileName);
                                     using (FileStream streamWriter = File.Create(fullUpdFileName))
                                     {
-                                        Int64 fileLength = entryData.Length;
                                         int size = 0;
-                                        Int64 bytesRead = 0;
 
                                         byte[] data = new byte[2048];
                                         while ((size = entryData.Read(data, 0, data.Length)) > 0)
                                         {
                                             streamWriter.Write(data, 0, size);
-                                            bytesRead += size;
                                         }//while ((size = inputStream.Read(data, 0, data.Length)) > 0)
 
                                     }// (FileStream streamWriter = File.Create(fullUpdFileName))
@@ -692,7 +687,7 @@ namespace brisaRex.Updater
         public void Install(ProgressReport Report, PausableBackgroundWorker worker)
         {
             if (string.IsNullOrEmpty(storeBaseUri)) return;
-            if (string.IsNullOrEmpty(useLocalStorage))
+            if (string.IsNullOrEmpty(localStoragePath))
             {
                 AppUpdater.LogInfo(string.Format("Download size {0} bytes", packagesSize));
                 DownloadPackages(Report, worker);
@@ -708,7 +703,7 @@ namespace brisaRex.Updater
                 worker.WaitOne();
                 if (!worker.CancellationPending)
                 {
-                    ExtractFiles(string.Format("{0}\\{1}\\{2}", useLocalStorage, moduleName, targetVersion), Report, worker);
+                    ExtractFiles(string.Format("{0}\\{1}\\{2}", localStoragePath, moduleName, targetVersion), Report, worker);
                     UpdateLocalVersionFile();
                 }
             }
