@@ -92,7 +92,7 @@ namespace brisaRex
 			// подключаем загрузчики блок файлов
 			List<AvailableDummyBlock> availDummyBlockList = new List<AvailableDummyBlock>();
 			bool isDone = false;
-			bool testingmagic = false;
+			bool testingMode = false;
 
 			availDummyBlockList.Add(new AvailableDummyBlock("https://status.updates.example/available/GetAvailableStatus"));
 			availDummyBlockList.Add(new AvailableDummyBlock("http://portal.updates.example:60692/available/GetAvailableStatus"));
@@ -105,7 +105,7 @@ namespace brisaRex
 				try
 				{
 					if(isDone == true) { continue; }
-					if(testingmagic == true) { continue; }
+					if(testingMode == true) { continue; }
 
 					// GetBlockInfo swallows its own errors, so an unreachable endpoint keeps
 					// IsAvailable at 1 and counts as available.
@@ -124,7 +124,7 @@ namespace brisaRex
 						}
 						else if (form.testing == 1)
 						{
-							testingmagic = true;
+							testingMode = true;
 						}
 					}
 					else if(availDummyBlock.IsAvailable == 1)

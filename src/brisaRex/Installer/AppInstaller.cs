@@ -127,40 +127,40 @@ namespace brisaRex.Installer
                     sw.WriteLine(String.Format("del \"{0}\" /F /Q", batFile));
                 }
 
-                System.Diagnostics.Process nProc = new System.Diagnostics.Process();
-                nProc.StartInfo.FileName = batFile;
-                nProc.StartInfo.UseShellExecute = false;
-                nProc.StartInfo.CreateNoWindow = true;
-                nProc.StartInfo.WorkingDirectory = tmp_dir;
-                nProc.Start();                
+                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                process.StartInfo.FileName = batFile;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
+                process.StartInfo.WorkingDirectory = tmp_dir;
+                process.Start();                
             }
             else
             {
-                System.Diagnostics.Process nProc = new System.Diagnostics.Process();
-                nProc.StartInfo.FileName = newFile;
-                nProc.StartInfo.Arguments = "/uninstall";
-                nProc.StartInfo.WorkingDirectory = tmp_dir;
-                nProc.Start();                
+                System.Diagnostics.Process process = new System.Diagnostics.Process();
+                process.StartInfo.FileName = newFile;
+                process.StartInfo.Arguments = "/uninstall";
+                process.StartInfo.WorkingDirectory = tmp_dir;
+                process.Start();                
             }
         }
 
         /// <summary>
-        /// iloc overrides the registered location; an empty value, or an empty registered location,
-        /// ends the method after showing the dialog without unregistering.
+        /// installLocation overrides the registered location; an empty value, or an empty registered
+        /// location, ends the method after showing the dialog without unregistering.
         /// </summary>
-        public static void ProcessUninstall(string iloc)
+        public static void ProcessUninstall(string installLocation)
         {
-            DlgInstall idlg = new DlgInstall();
-            idlg.ShowUninstall();
+            DlgInstall dlg = new DlgInstall();
+            dlg.ShowUninstall();
 
             string appPath;
-            if (String.IsNullOrEmpty(iloc))
+            if (String.IsNullOrEmpty(installLocation))
             {
                 appPath = RegistryEditor.BrisaRexInstallLocation();
             }
             else
             {
-                appPath = iloc;
+                appPath = installLocation;
             }
 
             if (String.IsNullOrEmpty(appPath))

@@ -36,11 +36,11 @@ namespace brisaRex.Utilities
 
                     // The response is a JSON string whose content is an XML document. The XML is
                     // parsed with external resolution disabled.
-                    string x = js.Deserialize<string>(returnValue);
+                    string xml = js.Deserialize<string>(returnValue);
 
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.XmlResolver = null;
-                    xDoc.Load(new StringReader(x));
+                    xDoc.Load(new StringReader(xml));
 
                     foreach (XmlNode xNode in xDoc.DocumentElement)
                     {
