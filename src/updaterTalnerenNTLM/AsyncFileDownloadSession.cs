@@ -52,9 +52,9 @@ namespace updaterTalnerenNTLM
         public void PostReceive()
         {
             // AsyncSocket must already be connected and the request sent before this is called.
-            bool WillRaiseEvent = AsyncSocket.ReceiveAsync(AsyncEventArgs);
+            bool willRaiseEvent = AsyncSocket.ReceiveAsync(AsyncEventArgs);
             // A synchronous completion raises no Completed event, so its bytes are handled here.
-            if (!WillRaiseEvent)
+            if (!willRaiseEvent)
             {
                 SockAsyncEventArgs_Completed(AsyncSocket, AsyncEventArgs);
             }
@@ -77,7 +77,7 @@ namespace updaterTalnerenNTLM
                 Array.Resize(ref AsyncBuffer, AsyncReceived);
 
                 // Store new bytes
-                Array.Copy(e.Buffer, 0, AsyncBuffer, (Int64)prefixBytes, (Int64)e.BytesTransferred);
+                Array.Copy(e.Buffer, 0, AsyncBuffer, prefixBytes, e.BytesTransferred);
 
                 // The whole accumulated buffer is reparsed after every chunk to decide whether the
                 // response is finished.

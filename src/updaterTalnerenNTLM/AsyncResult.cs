@@ -10,14 +10,14 @@ namespace updaterTalnerenNTLM
         /// <summary>
         /// Holds the caller's state object, returned unchanged through AsyncState.
         /// </summary>
-        private object _result;
+        private object _state;
 
 
         public object Session;
 
-        public AsyncResult( object result )
+        public AsyncResult( object state )
         {
-            _result = result;
+            _state = state;
         }
         public bool IsCompleted
         {
@@ -32,7 +32,7 @@ namespace updaterTalnerenNTLM
         }
         public Object AsyncState
         {
-            get { return _result; }
+            get { return _state; }
         }
         public bool CompletedSynchronously
         {

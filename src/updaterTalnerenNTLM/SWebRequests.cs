@@ -178,12 +178,12 @@ namespace updaterTalnerenNTLM
             Uri targetUri;
 
             #region Session    
-            var session = _sessionPattern.Match(uri.AbsoluteUri);
+            var sessionMatch = _sessionPattern.Match(uri.AbsoluteUri);
             // Session is static and shared by every request in the process, keyed by "host:port".
             if (Session == null) Session = new System.Collections.Hashtable();
             {
                 string hostSession = string.Format("{0}:{1}", uri.Host, uri.Port);
-                if(Session[hostSession] != null && !session.Success)
+                if(Session[hostSession] != null && !sessionMatch.Success)
                 {
                     targetUri = new Uri(uri.AbsoluteUri.Replace(
                         uri.Authority, string.Concat(uri.Authority, "/", Session[hostSession])));
@@ -481,7 +481,7 @@ namespace updaterTalnerenNTLM
         {
             InitSocket(ref connection, requestUri);
 
-            var sent = SendRequest(connection, requestUri, injectedHeaders);
+            SendRequest(connection, requestUri, injectedHeaders);
 
             // The buffer is reused across calls; resetting the count discards the previous
             // response.
@@ -490,24 +490,24 @@ namespace updaterTalnerenNTLM
 
             while (true)
             {
-                var _received = connection.Receive(
+                var received = connection.Receive(
                     _responseBuffer,
                     this._responseReceived,
                     connection.ReceiveBufferSize,
                     SocketFlags.None);
 
-                if (_received == 0) break;
+                if (received == 0) break;
 
-                this._responseReceived += _received;
+                this._responseReceived += received;
 
                 // Grows the buffer so the next Receive always has ReceiveBufferSize bytes of room
                 // after the data.
                 Array.Resize(ref _responseBuffer, this._responseReceived + connection.ReceiveBufferSize);
 
-                using (var _swr = new SHttpWebResponse(this._responseBuffer, this._responseReceived))
+                using (var partialResponse = new SHttpWebResponse(this._responseBuffer, this._responseReceived))
                 {
                     // A 200 to CONNECT opens the tunnel and has no body, so its head is all of it.
-                    if (_swr.Complete || this.Method == "CONNECT" && _swr.StatusCode == HttpStatusCode.OK && _swr.Content != null) break;
+                    if (partialResponse.Complete || this.Method == "CONNECT" && partialResponse.StatusCode == HttpStatusCode.OK && partialResponse.Content != null) break;
                 }
             }
 
@@ -534,14 +534,14 @@ namespace updaterTalnerenNTLM
             ref Socket connection, bool authorizationOnly = false)
         {
             // Validate we are going to the correct socket and get a response from squid
-            var _method = this.Method;
+            var savedMethod = this.Method;
 
             this.Method = "CONNECT";
             var response = GetSResponse(requestUri, ref connection);
             // The proxy accepted the CONNECT without login, so no handshake is needed.
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                this.Method = _method;
+                this.Method = savedMethod;
                 return response;
             }
 
@@ -561,7 +561,7 @@ namespace updaterTalnerenNTLM
             authHeaders["Proxy-Authorization"] = string.Format("NTLM {0}", header3);
 
             var responseMessage = GetSResponse(requestUri, ref connection, authHeaders);
-            this.Method = _method;
+            this.Method = savedMethod;
 
             // Auth headers are stored for replay only on these two paths; otherwise the request is
             // sent once more with them and its reply returned.
@@ -633,10 +633,10 @@ namespace updaterTalnerenNTLM
                 // Head plus the 4-byte blank line plus body: a 100-byte head with Content-Length
                 // 50 needs 154 bytes.
                 var target =
-                    (long)this.HeadSize
+                    this.HeadSize
                     + 4
-                    + (long)this.ContentLength;
-                if (!this.isChunked && responseBuffer.Length >= (long)target)
+                    + this.ContentLength;
+                if (!this.isChunked && responseBuffer.Length >= target)
                     return true;
 
                 return false;
@@ -723,19 +723,19 @@ namespace updaterTalnerenNTLM
             // Empty input yields a response with no headers and zero status.
             if (length == 0) return;
 
-            var headers = stringBuffer
+            var parts = stringBuffer
                 .Split(new string[] { "\r\n\r\n" }, 2, StringSplitOptions.None);
 
-            var head = headers[0];
+            var head = parts[0];
 
             // HeadSize is in UTF-8 bytes so it can be used as a byte offset into responseBuffer.
             HeadSize = Encoding.UTF8.GetByteCount(head);
 
-            if (headers.Length == 2)
+            if (parts.Length == 2)
             {
-                this.Content = headers[1];
+                this.Content = parts[1];
                 // Body length excludes the head and the 4-byte separator.
-                this._contentLength = (long)length - this.HeadSize - 4;
+                this._contentLength = length - this.HeadSize - 4;
             }
 
             _headers = new WebHeaderCollection();
@@ -745,17 +745,17 @@ namespace updaterTalnerenNTLM
             {
                 if (row.StartsWith("HTTP"))
                 {
-                    var version = response_head.Match(row);
-                    Version = version.Groups["version"].Value;
-                    StatusCode = (HttpStatusCode)Convert.ToInt32(version.Groups["code"].Value);
+                    var status = response_head.Match(row);
+                    Version = status.Groups["version"].Value;
+                    StatusCode = (HttpStatusCode)Convert.ToInt32(status.Groups["code"].Value);
                 }
                 else
                 {
                     // Splits on the first colon only, so values containing colons stay intact;
                     // lines without one are skipped.
-                    var tmp = row.Split(new char[] { ':' }, 2);
-                    if (tmp.Length == 2)
-                        _headers.Add(tmp[0].Trim(), tmp[1].Trim());
+                    var header = row.Split(new char[] { ':' }, 2);
+                    if (header.Length == 2)
+                        _headers.Add(header[0].Trim(), header[1].Trim());
                 }
             }
         }

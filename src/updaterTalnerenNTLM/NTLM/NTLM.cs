@@ -78,7 +78,7 @@ namespace updaterTalnerenNTLM.NTLM
             bWriter.Write((byte)Environment.OSVersion.Version.Major);
             bWriter.Write((byte)Environment.OSVersion.Version.Minor);
             bWriter.Write((short)Environment.OSVersion.Version.Build);
-            bWriter.Write((int)15);
+            bWriter.Write(15);
         }
 
         public static void WriteNTLMSecurityBuffer(this BinaryWriter bWriter, SecurityBuffer buff, int offset)
@@ -92,18 +92,18 @@ namespace updaterTalnerenNTLM.NTLM
         public static void WriteNTLMSecurityBufferContent(this BinaryWriter bWriter, SecurityBuffer buff)
         {
             bWriter.Seek(buff.Offset, SeekOrigin.Begin);
-            bWriter.Write(buff.Content, 0, (int)buff.Length);
+            bWriter.Write(buff.Content, 0, buff.Length);
         }
     }
 
     public static class Hash
     {
-        private static readonly byte[] ZeroChallenge = new byte[] { 0x4B, 0x47, 0x53, 0x21, 0x40, 0x23, 0x24, 0x25 };
+        private static readonly byte[] LMMagicConstant = new byte[] { 0x4B, 0x47, 0x53, 0x21, 0x40, 0x23, 0x24, 0x25 };
 
         /// <summary>
         /// Number of 7-byte blocks needed, rounding up: 14 bytes give 2, 15 give 3.
         /// </summary>
-        private static int GetPaddingSize(byte[] str)
+        private static int GetBlockCount(byte[] str)
         {
             int len = str.Length / 7;
             return (str.Length % 7 != 0) ? ++len : len;
@@ -124,13 +124,13 @@ namespace updaterTalnerenNTLM.NTLM
         /// </summary>
         public static byte[] ComputeLMHash(byte[] data, byte[] encryptionString = null)
         {
-            int paddingSize = GetPaddingSize(data);
+            int blockCount = GetBlockCount(data);
 
-            Array.Resize(ref data, paddingSize * 7);
+            Array.Resize(ref data, blockCount * 7);
 
-            byte[] result = new byte[paddingSize * 8];
+            byte[] result = new byte[blockCount * 8];
 
-            for (int index = 0; index < paddingSize; ++index)
+            for (int index = 0; index < blockCount; ++index)
             {
                 byte[] value = new byte[7];
                 Array.Copy(data, index * 7, value, 0, 7);
@@ -138,7 +138,7 @@ namespace updaterTalnerenNTLM.NTLM
                 byte[] key = DES.Create64BitKeyFrom56Bits(value, true);
 
                 Array.Copy(
-                    DES.Encrypt(encryptionString ?? ZeroChallenge, key),
+                    DES.Encrypt(encryptionString ?? LMMagicConstant, key),
                     0,
                     result,
                     index * 8,
