@@ -41,10 +41,9 @@ namespace brisaRex.Common
             // AddMemoryFont takes a pointer and a length, not a managed array, so the embedded
             // font bytes are copied into unmanaged memory first. The collection reads that memory
             // while it is in use, so it is freed in Dispose.
-            IntPtr fontPtr = Marshal.AllocCoTaskMem(fontLength);
-            Marshal.Copy(fontdata, 0, fontPtr, fontLength);
-            _fonts.AddMemoryFont(fontPtr, fontLength);
-            _fontPtr = fontPtr;
+            _fontPtr = Marshal.AllocCoTaskMem(fontLength);
+            Marshal.Copy(fontdata, 0, _fontPtr, fontLength);
+            _fonts.AddMemoryFont(_fontPtr, fontLength);
 
             label3.Text = availableText;
             // Kept for Load, which assigns the text again after switching label3 to the embedded
@@ -206,10 +205,9 @@ namespace brisaRex.Common
             // load font    
             int fontLength = Resources.PTSansRegular.Length;
             byte[] fontdata = Resources.PTSansRegular;
-            IntPtr fontPtr = Marshal.AllocCoTaskMem(fontLength);
-            Marshal.Copy(fontdata, 0, fontPtr, fontLength);
-            _fonts.AddMemoryFont(fontPtr, fontLength);
-            _fontPtr = fontPtr;
+            _fontPtr = Marshal.AllocCoTaskMem(fontLength);
+            Marshal.Copy(fontdata, 0, _fontPtr, fontLength);
+            _fonts.AddMemoryFont(_fontPtr, fontLength);
 
             // DateTime comparison ignores Kind, so the current time must be converted to UTC
             // before it is checked against the UTC bounds.
